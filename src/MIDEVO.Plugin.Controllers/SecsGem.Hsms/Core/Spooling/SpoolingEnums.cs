@@ -1,0 +1,12 @@
+namespace SecsGem.Hsms.Core.Spooling;
+
+public enum SpoolingState
+{
+    InActive,
+    Active
+}
+public enum SpoolingLoadState
+{
+    NotFull,
+    Full
+}
