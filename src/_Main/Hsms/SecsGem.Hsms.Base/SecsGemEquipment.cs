@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Aitex.Core.RT.Log;
 using Aitex.Core.Util;
 using SecsGem.Core;
 using SecsGem.Core.DelegateEvent;

@@ -1,6 +1,5 @@
 using Aitex.Core.RT.DataCenter;
 using Aitex.Core.RT.Event;
-using Aitex.Core.RT.Log;
 using Aitex.Core.RT.SCCore;
 using Aitex.Core.Util;
 using SecsGem.Core;
@@ -9,7 +8,6 @@ using System;
 using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
-using static Aitex.Core.Common.DeviceConstants;
 using SecsRSDA = SecsGem.Core.SecsEnumData.SecsRSDA;
 
 namespace SecsGem.Hsms.Core.Spooling

@@ -1,5 +1,4 @@
 using Aitex.Core.RT.DataCenter;
-using Aitex.Core.RT.Log;
 using Aitex.Core.RT.SCCore;
 using Aitex.Core.Util;
 using SecsGem.Core;
@@ -7,14 +6,13 @@ using SecsGem.Core.Utility;
 using SecsGem.Core.Variables;
 using System;
 using System.Collections.Generic;
-using static Aitex.Core.Common.DeviceConstants;
 
 namespace SecsGem.Hsms.Core.Spooling
 {
     public class SpoolingRing
     {
         const int _buffSize = 1000; // default buff size
-        const string SPOOLING_CAPABILITY = "FA.SpoolingCapability";
+        const string SPOOLING_CAPABILITY = "FA.SpoolingBufferSize";
         // 队列缓存
         private List<SecsMessage> _messageBuffer;
         private string _name;
@@ -138,7 +136,7 @@ namespace SecsGem.Hsms.Core.Spooling
                                                         "So, we cannot spooling the message[");
                 return false;
             }
-            if (messageObj.Header.SType != SecsGem.Core.EnumData.HeaderType.SDT)
+            if (messageObj.Header.SType != SecsGem.Core.EnumData.SType.Data_Type_Message)
             {
 
                 Singleton<HsmsLogMamager>.Instance.Error("The stype of the message with is not SDT so we cannot spooling the message.");

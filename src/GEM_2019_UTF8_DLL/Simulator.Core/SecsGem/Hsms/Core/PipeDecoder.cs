@@ -11,6 +11,8 @@ namespace SecsGem.Hsms.Core
     using SecsGem.Core;
     using SecsGem.Core.Hsms;
     using SecsGem.Core.Validator;
+    using DelegateEvent = SecsGem.Core.DelegateEvent;
+    using EnumData = SecsGem.Core.EnumData;
     public  class PipeDecoder
     {
         private readonly PipeReader _input;

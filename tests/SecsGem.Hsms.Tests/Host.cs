@@ -1,0 +1,140 @@
+using System;
+using System.IO;
+using System.Net.Sockets;
+using System.Threading;
+using SecsGem.Core;
+using SecsGem.Core.Encoder;
+using SecsGem.Core.EnumData;
+using SecsGem.Core.Hsms;
+using SecsGem.Core.ItemModel;
+using SecsGem.Hsms.Core;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace SecsGem.Hsms.Tests
+{
+    /// <summary>
+    /// A factory host on 127.0.0.1 that frames messages with the library's encoder and decoders
+    /// </summary>
+    public sealed class Host : IDisposable
+    {
+        private static int _port = 15100;
+
+        private readonly TcpClient _client;
+
+        public Host(int port)
+        {
+            _client = new TcpClient("127.0.0.1", port);
+            _client.ReceiveTimeout = 3000;
+        }
+
+        public static int NextPort() => Interlocked.Increment(ref _port);
+
+        /// <summary>
+        /// An equipment of the test model, started on 127.0.0.1 with short timeouts
+        /// </summary>
+        public static SecsGemEquipment StartEquipment(string module, int port, NetOptions options = null)
+        {
+            SecsGemEquipment equipment = new SecsGemEquipment("equipment.xml");
+            equipment.Init(module);
+            equipment.Start(options ?? new NetOptions { Port = port, T3 = 2000, T7 = 2000 }, 0);
+            return equipment;
+        }
+
+        public static SecsMessage Primary(int stream, int function, Item item, ushort deviceId = 0)
+        {
+            return SecsSendMessageFactory.CreateDataMessage(deviceId, stream, function, true, item);
+        }
+
+        public static Item U4(uint value) => new Item(ItemType.U4, new[] { value });
+
+        public static Item A(string value) => new Item(ItemType.A, value);
+
+        public static void WaitFor(Func<bool> condition, int milliseconds = 3000)
+        {
+            SpinWait.SpinUntil(condition, milliseconds);
+            Assert.True(condition());
+        }
+
+        public void Send(SecsMessage msg) => _client.GetStream().Write(new SecsMessageEncoder().EncodeMessage(msg));
+
+        public SecsMessage Receive()
+        {
+            byte[] length = ReadExactly(4);
+            byte[] frame = ReadExactly((length[0] << 24) | (length[1] << 16) | (length[2] << 8) | length[3]);
+            SecsHsmsMessageHeader header = null;
+            new SecsMessageHeaderDecoder().DecodeHsmsHeader(frame, ref header);
+            byte[] body = frame.AsSpan(10).ToArray();
+            int index = 0;
+            return new SecsMessage(header, body.Length > 0 ? ItemDecoder.Decode(body, ref index) : null);
+        }
+
+        /// <summary>
+        /// the next data message, which must be SxFy; link tests are answered
+        /// </summary>
+        public SecsMessage Expect(int stream, int function)
+        {
+            SecsMessage msg = Receive();
+            Assert.Equal($"S{stream}F{function}", $"S{msg.Header.Stream}F{msg.Header.Function}");
+            return msg;
+        }
+
+        /// <summary>
+        /// true when nothing arrives within the time
+        /// </summary>
+        public bool Silent(int milliseconds)
+        {
+            _client.ReceiveTimeout = milliseconds;
+            try
+            {
+                return _client.GetStream().Read(new byte[1], 0, 1) == 0 && false;
+            }
+            catch (IOException)
+            {
+                return true;
+            }
+            finally
+            {
+                _client.ReceiveTimeout = 3000;
+            }
+        }
+
+        /// <summary>
+        /// true when the equipment closed the connection
+        /// </summary>
+        public bool Closed()
+        {
+            try
+            {
+                return _client.GetStream().Read(new byte[1], 0, 1) == 0;
+            }
+            catch (IOException)
+            {
+                return true;
+            }
+        }
+
+        /// <summary>
+        /// Select.req, then the equipment's S1F13 is answered with COMMACK 0
+        /// </summary>
+        public void Select()
+        {
+            Send(SecsSendMessageFactory.CreateControlMessage(SType.Select_Req_SelectTheEntityWithWhichCommunicationIsDesired, 1));
+            Assert.Equal(SType.Select_Rsp_ResponseToSelectRequest, Receive().Header.SType);
+            SecsMessage s1f13 = Expect(1, 13);
+            Reply(s1f13, Item.L(new Item(ItemType.B, new byte[] { 0 }), Item.L()));
+        }
+
+        public void Reply(SecsMessage primary, Item item) => Send(SecsReplyMessageFactory.CreateReplyMessage(primary.Header, item));
+
+        public void Dispose() => _client.Dispose();
+
+        private byte[] ReadExactly(int count)
+        {
+            byte[] buffer = new byte[count];
+            _client.GetStream().ReadExactly(buffer, 0, count);
+            return buffer;
+        }
+    }
+}
