@@ -88,11 +88,12 @@ namespace SecsGem.Hsms.Tests
             _client.ReceiveTimeout = milliseconds;
             try
             {
-                return _client.GetStream().Read(new byte[1], 0, 1) == 0 && false;
+                _client.GetStream().ReadExactly(new byte[1], 0, 1);
+                return false;
             }
-            catch (IOException)
+            catch (IOException ex)
             {
-                return true;
+                return ex.InnerException is SocketException { SocketErrorCode: SocketError.TimedOut };
             }
             finally
             {
@@ -101,17 +102,20 @@ namespace SecsGem.Hsms.Tests
         }
 
         /// <summary>
-        /// true when the equipment closed the connection
+        /// true when the equipment closes the connection within the receive timeout
         /// </summary>
         public bool Closed()
         {
             try
             {
-                return _client.GetStream().Read(new byte[1], 0, 1) == 0;
-            }
-            catch (IOException)
-            {
+                while (_client.GetStream().Read(new byte[256], 0, 256) > 0)
+                {
+                }
                 return true;
+            }
+            catch (IOException ex)
+            {
+                return !(ex.InnerException is SocketException { SocketErrorCode: SocketError.TimedOut });
             }
         }
 
