@@ -120,7 +120,7 @@ namespace SecsGem.Hsms.Tests
         }
 
         /// <summary>
-        /// Select.req, then the equipment's S1F13 is answered with COMMACK 0
+        /// Select.req, then the equipment's S1F13 is answered with COMMACK 0 and the host waits till it is handled
         /// </summary>
         public void Select()
         {
@@ -128,6 +128,9 @@ namespace SecsGem.Hsms.Tests
             Assert.Equal(SType.Select_Rsp_ResponseToSelectRequest, Receive().Header.SType);
             SecsMessage s1f13 = Expect(1, 13);
             Reply(s1f13, Item.L(new Item(ItemType.B, new byte[] { 0 }), Item.L()));
+            // the equipment handles messages in order: the link test's reply comes once the S1F14 is handled
+            Send(SecsSendMessageFactory.CreateControlMessage(SType.Linktest_Req_TestTheEntity, 2));
+            Assert.Equal(SType.Linktest_Rsp_ResponseToLinktestRequest, Receive().Header.SType);
         }
 
         public void Reply(SecsMessage primary, Item item) => Send(SecsReplyMessageFactory.CreateReplyMessage(primary.Header, item));

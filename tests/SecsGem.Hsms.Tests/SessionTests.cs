@@ -109,14 +109,11 @@ namespace SecsGem.Hsms.Tests
         public void HeartCheckTestsTheLinkAndClosesASilentOne()
         {
             int port = NextPort();
-            SecsGemEquipment equipment = StartEquipment("Heart", port, new NetOptions { Port = port, SupportHeartCheck = true, HeartInterval = 400 });
+            SecsGemEquipment equipment = StartEquipment("Heart", port, new NetOptions { Port = port, SupportHeartCheck = true, HeartInterval = 600 });
             try
             {
                 using Host host = new Host(port);
                 host.Select();
-                host.Send(SecsSendMessageFactory.CreateControlMessage(SType.Linktest_Req_TestTheEntity, 9));
-                SecsMessage reply = host.Receive();
-                Assert.Equal((SType.Linktest_Rsp_ResponseToLinktestRequest, 9), (reply.Header.SType, reply.Header.TransactionId));
                 Assert.Equal(SType.Linktest_Req_TestTheEntity, host.Receive().Header.SType);
                 Assert.True(host.Closed());
             }

@@ -26,7 +26,7 @@ namespace SecsGem.Hsms.Core
             if (msg.Header.Stream == (int) EnumStream.Stream1 && msg.Header.Function == (int) EnumStream1.Function2)
             {
                 InnerOperation.DoOperation(ModuleName + OperationDefine.ChangeControlState,
-                    new object[] {ControlState.OffLine});
+                    new object[] {ControlState.Online_Remote});
             }
 
             // 响应类型消息，直接抛出
@@ -85,10 +85,10 @@ namespace SecsGem.Hsms.Core
 
         private void HandleReceiveActiveMessage(SecsMessage msg)
         {
+            ControlState ctrlState = SecsGemDataUtil.GetControlState(ModuleName);
             SecsMessageResponser responser = ResponserFactory.CreateResponser(msg);
             SecsMessage replyMessage = responser.Reply(ModuleName, msg);
-            ControlState ctrlState = SecsGemDataUtil.GetControlState(ModuleName);
-            if (ctrlState == ControlState.Online_Local || ctrlState == ControlState.Online_Remote)
+            if (ctrlState == ControlState.OffLine)
             {
                 if (msg.Header.Stream != (int) EnumStream.Stream1
                 || (msg.Header.Stream == (int) EnumStream.Stream1 &&
