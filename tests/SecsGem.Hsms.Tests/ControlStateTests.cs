@@ -15,14 +15,10 @@ namespace SecsGem.Hsms.Tests
         [Fact]
         public void HostReadsTheValuesTheEquipmentSet()
         {
-            int port = NextPort();
-            SecsGemEquipment equipment = StartEquipment("Values", port);
-            try
+            Session("Values", (equipment, host) =>
             {
                 equipment.SetStatusVariableValue("Temperature", 21.5);
                 equipment.InitEquipmentConstantValue("MaxPressure", 40, "50", "100", "0");
-                using Host host = new Host(port);
-                host.Select();
                 host.Send(Primary(1, 17, null));
                 host.Expect(1, 18);
 
@@ -33,22 +29,14 @@ namespace SecsGem.Hsms.Tests
                 host.Send(Primary(2, 13, Item.L(U4(3001))));
                 value = host.Expect(2, 14).Item.Items.Single();
                 Assert.Equal((ItemType.U4, "60"), (value.Type, value.ToString()));
-            }
-            finally
-            {
-                equipment.Stop();
-            }
+            });
         }
 
         [Fact]
         public void HostMovesTheControlStateOnAndOffLine()
         {
-            int port = NextPort();
-            SecsGemEquipment equipment = StartEquipment("Control", port);
-            try
+            Session("Control", (equipment, host) =>
             {
-                using Host host = new Host(port);
-                host.Select();
                 host.Send(Primary(2, 13, Item.L()));
                 host.Expect(2, 0);
                 host.Send(Primary(1, 15, null));
@@ -62,23 +50,15 @@ namespace SecsGem.Hsms.Tests
                 Assert.Equal("0", host.Expect(1, 16).Item.ToString());
                 host.Send(Primary(2, 13, Item.L()));
                 host.Expect(2, 0);
-            }
-            finally
-            {
-                equipment.Stop();
-            }
+            });
         }
 
         [Fact]
         public void OnLineRequestsAnswerWithTheirCodes()
         {
-            int port = NextPort();
-            SecsGemEquipment equipment = StartEquipment("Codes", port);
-            try
+            Session("Codes", (equipment, host) =>
             {
                 equipment.SetStatusVariableValue("Recipe", "R1");
-                using Host host = new Host(port);
-                host.Select();
                 Assert.Equal("0", Ask(host, 1, 17, null));
                 Assert.Equal("2", Ask(host, 1, 17, null));
 
@@ -97,32 +77,20 @@ namespace SecsGem.Hsms.Tests
 
                 Assert.Equal("0", Ask(host, 2, 31, A("2026121104473512")));
                 Assert.Equal("1", Ask(host, 2, 31, A("26-12-11")));
-            }
-            finally
-            {
-                equipment.Stop();
-            }
+            });
         }
 
         [Fact]
         public void OnlineSendsS1F1AndTheHostsS1F2PutsItOnLine()
         {
-            int port = NextPort();
-            SecsGemEquipment equipment = StartEquipment("Online", port);
-            try
+            Session("Online", (equipment, host) =>
             {
-                using Host host = new Host(port);
-                host.Select();
                 equipment.Online();
                 SecsMessage s1f1 = host.Expect(1, 1);
                 Assert.True(s1f1.Header.WBit);
                 host.Reply(s1f1, Item.L());
                 WaitFor(() => SecsGemDataUtil.GetControlState("Online") == ControlState.Online_Remote);
-            }
-            finally
-            {
-                equipment.Stop();
-            }
+            });
         }
 
         private static string Ask(Host host, int stream, int function, Item item)

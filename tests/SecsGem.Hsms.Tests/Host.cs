@@ -42,6 +42,25 @@ namespace SecsGem.Hsms.Tests
             return equipment;
         }
 
+        /// <summary>
+        /// An equipment started and a host selected with it for the body, then the equipment stopped
+        /// </summary>
+        public static void Session(string module, Action<SecsGemEquipment, Host> body)
+        {
+            int port = NextPort();
+            SecsGemEquipment equipment = StartEquipment(module, port);
+            try
+            {
+                using Host host = new Host(port);
+                host.Select();
+                body(equipment, host);
+            }
+            finally
+            {
+                equipment.Stop();
+            }
+        }
+
         public static SecsMessage Primary(int stream, int function, Item item, ushort deviceId = 0)
         {
             return SecsSendMessageFactory.CreateDataMessage(deviceId, stream, function, true, item);

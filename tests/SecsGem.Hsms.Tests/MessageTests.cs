@@ -15,12 +15,8 @@ namespace SecsGem.Hsms.Tests
         [Fact]
         public void AlarmSetAndClearReachTheHost()
         {
-            int port = NextPort();
-            SecsGemEquipment equipment = StartEquipment("Alarms", port);
-            try
+            Session("Alarms", (equipment, host) =>
             {
-                using Host host = new Host(port);
-                host.Select();
                 equipment.NotifyAlarm("DoorOpen");
                 SecsMessage set = host.Expect(5, 1);
                 Assert.True(set.Header.WBit);
@@ -28,22 +24,14 @@ namespace SecsGem.Hsms.Tests
                 host.Reply(set, new Item(ItemType.B, new byte[] { 0 }));
                 equipment.ResumeAlarm("DoorOpen");
                 Assert.Equal("0", host.Expect(5, 1).Item.Items[0].ToString());
-            }
-            finally
-            {
-                equipment.Stop();
-            }
+            });
         }
 
         [Fact]
         public void EventReportCarriesTheGivenAndTheSetValues()
         {
-            int port = NextPort();
-            SecsGemEquipment equipment = StartEquipment("Events", port);
-            try
+            Session("Events", (equipment, host) =>
             {
-                using Host host = new Host(port);
-                host.Select();
                 equipment.SetStatusVariableValue("Temperature", 21.5);
                 equipment.NotifyEvent("LotStart", new Dictionary<string, string> { { "LotId", "L1" } }, null);
                 SecsMessage report = host.Expect(6, 11);
@@ -58,27 +46,19 @@ namespace SecsGem.Hsms.Tests
                 SecsMessage next = host.Expect(6, 11);
                 Assert.Equal(uint.Parse(report.Item.Items[0].ToString()) + 1, uint.Parse(next.Item.Items[0].ToString()));
                 Assert.Equal("L2", next.Item.Items[2].Items[0].Items[1].Items[0].ToString());
-            }
-            finally
-            {
-                equipment.Stop();
-            }
+            });
         }
 
         [Fact]
         public void HostCommandGoesToTheProgramWhichAnswers()
         {
-            int port = NextPort();
-            SecsGemEquipment equipment = StartEquipment("Commands", port);
-            equipment.OnMessageTriggerEvent += msg =>
+            Session("Commands", (equipment, host) =>
             {
-                equipment.SendMessage(SecsReplyMessageFactory.CreateReplyMessage(msg.Header, Item.L(new Item(ItemType.B, new byte[] { 0 }), Item.L())));
-                return true;
-            };
-            try
-            {
-                using Host host = new Host(port);
-                host.Select();
+                equipment.OnMessageTriggerEvent += msg =>
+                {
+                    equipment.SendMessage(SecsReplyMessageFactory.CreateReplyMessage(msg.Header, Item.L(new Item(ItemType.B, new byte[] { 0 }), Item.L())));
+                    return true;
+                };
                 SecsMessage command = Primary(2, 41, Item.L(A("START"), Item.L()));
                 host.Send(command);
                 SecsMessage reply = host.Expect(2, 42);
@@ -87,23 +67,15 @@ namespace SecsGem.Hsms.Tests
                 SecsMessage display = new SecsMessage(new SecsHsmsMessageHeader { Stream = 10, Function = 1 }, A("hello"));
                 InnerOperation.DoOperation("Commands_OP_SEND_DATA", new object[] { display });
                 Assert.NotEqual(0, host.Expect(10, 1).Header.TransactionId);
-            }
-            finally
-            {
-                equipment.Stop();
-            }
+            });
         }
 
         [Fact]
         public void UnknownNamesSendNothingAndUnhandledCommandsAreAborted()
         {
-            int port = NextPort();
-            SecsGemEquipment equipment = StartEquipment("Unhandled", port);
-            equipment.OnMessageTriggerEvent += msg => false;
-            try
+            Session("Unhandled", (equipment, host) =>
             {
-                using Host host = new Host(port);
-                host.Select();
+                equipment.OnMessageTriggerEvent += msg => false;
                 equipment.NotifyAlarm("NoSuchAlarm");
                 equipment.NotifyEvent("NoSuchEvent", null, null);
                 Assert.True(host.Silent(300));
@@ -111,11 +83,7 @@ namespace SecsGem.Hsms.Tests
                 host.Expect(2, 0);
                 host.Send(Primary(10, 3, Item.L()));
                 host.Expect(10, 0);
-            }
-            finally
-            {
-                equipment.Stop();
-            }
+            });
         }
     }
 }

@@ -67,12 +67,8 @@ namespace SecsGem.Hsms.Tests
         [Fact]
         public void InvalidMessagesGetS9WithTheirHeader()
         {
-            int port = NextPort();
-            SecsGemEquipment equipment = StartEquipment("Validation", port);
-            try
+            Session("Validation", (equipment, host) =>
             {
-                using Host host = new Host(port);
-                host.Select();
                 SecsMessage wrongDevice = Primary(1, 1, null, 5);
                 host.Send(wrongDevice);
                 byte[] header = (byte[])host.Expect(9, 1).Item.Value;
@@ -82,11 +78,7 @@ namespace SecsGem.Hsms.Tests
                 host.Expect(9, 3);
                 host.Send(Primary(1, 99, null));
                 host.Expect(9, 5);
-            }
-            finally
-            {
-                equipment.Stop();
-            }
+            });
         }
 
         [Fact]
