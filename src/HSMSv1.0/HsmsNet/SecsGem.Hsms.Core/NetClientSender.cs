@@ -184,13 +184,13 @@ namespace SecsGem.Hsms.Core
         private bool Send(SecsMessage msg)
         {
             Socket socket = _socket;
+            if (socket == null)
+            {
+                return false;
+            }
             try
             {
                 byte[] buffer = _encoder.EncodeMessage(msg);
-                if (socket == null)
-                {
-                    return false;
-                }
                 Singleton<HsmsLogMamager>.Instance.WriteSendBuffer(buffer);
                 if (msg.Header.SType == SType.Data_Type_Message)
                 {

@@ -104,7 +104,7 @@ namespace SecsGem.Hsms.Core
                 if (report != null)
                 {
                     List<Item> reportValues = report.VariableIds.Select(id => SecsGemDataUtil.GetVariableValue(_moduleName, id)).Where(v => v != null).ToList();
-                    reports.Add(Item.L(U4((uint)report.Id), new Item(ItemType.L, reportValues)));
+                    reports.Add(Item.L(U4(report.Id), new Item(ItemType.L, reportValues)));
                 }
             }
             Item body = Item.L(U4((uint)System.Threading.Interlocked.Increment(ref _dataId)), U4(evt.Id), new Item(ItemType.L, reports));
