@@ -1,10 +1,15 @@
 using System;
+using System.IO.Pipelines;
 using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using Torrozo.Core.Util;
 using SecsGem.Core;
 using SecsGem.Core.Encoder;
 using SecsGem.Core.EnumData;
 using SecsGem.Core.Hsms;
 using SecsGem.Core.ItemModel;
+using SecsGem.Hsms.Core;
 using Xunit;
 
 namespace SecsGem.Hsms.Tests
@@ -60,6 +65,23 @@ namespace SecsGem.Hsms.Tests
             string sml = SmlSerializationUtil.SerializeItemToString(msg);
 
             Assert.Equal("S1F13 W\n  <L [2]\n    <A \"MDLN\">\n    <U2 5>\n  >.", sml.Replace("\r", ""));
+        }
+
+        [Fact]
+        public async Task DecoderReportsAStreamThatEndsWithinAFrame()
+        {
+            Singleton<HsmsLogMamager>.Instance.Initialize("Decoder");
+            Pipe pipe = new Pipe();
+            PipeDecoder decoder = new PipeDecoder(pipe.Reader, pipe.Writer, CancellationToken.None);
+            bool closed = false;
+            decoder.OnDisConnection += (sender, reason) => closed = true;
+            Task decoding = decoder.StartAsync(CancellationToken.None);
+
+            await pipe.Writer.WriteAsync(new byte[] { 0, 0 });
+            pipe.Writer.Complete();
+
+            Assert.Same(decoding, await Task.WhenAny(decoding, Task.Delay(1000)));
+            Assert.True(closed);
         }
 
         private static string Describe(Item item)

@@ -37,6 +37,8 @@ namespace SecsGem.Hsms.Tests
         {
             Session("Control", (equipment, host) =>
             {
+                host.Send(Primary(1, 3, Item.L()));
+                host.Expect(1, 0);
                 host.Send(Primary(2, 13, Item.L()));
                 host.Expect(2, 0);
                 host.Send(Primary(1, 15, null));

@@ -76,7 +76,9 @@ namespace SecsGem.Hsms.Tests
             Assert.True(condition());
         }
 
-        public void Send(SecsMessage msg) => _client.GetStream().Write(new SecsMessageEncoder().EncodeMessage(msg));
+        public void Send(SecsMessage msg) => Write(new SecsMessageEncoder().EncodeMessage(msg));
+
+        public void Write(byte[] bytes) => _client.GetStream().Write(bytes);
 
         public SecsMessage Receive()
         {

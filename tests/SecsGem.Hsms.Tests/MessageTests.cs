@@ -23,7 +23,12 @@ namespace SecsGem.Hsms.Tests
                 Assert.Equal(new[] { "128", "5001", "Door is open" }, set.Item.Items.Select(i => i.ToString()));
                 host.Reply(set, new Item(ItemType.B, new byte[] { 0 }));
                 equipment.ResumeAlarm("DoorOpen");
-                Assert.Equal("0", host.Expect(5, 1).Item.Items[0].ToString());
+                SecsMessage clear = host.Expect(5, 1);
+                Assert.Equal("0", clear.Item.Items[0].ToString());
+                // the host's abort without a body is the reply too
+                host.Send(SecsReplyMessageFactory.CreateSxF0Message(clear.Header));
+                Assert.True(host.Silent(300));
+                Assert.Equal(0, GlobalData.NetSender.GetQueueCount());
             });
         }
 

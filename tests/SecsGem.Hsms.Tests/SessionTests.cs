@@ -78,6 +78,9 @@ namespace SecsGem.Hsms.Tests
                 host.Expect(9, 3);
                 host.Send(Primary(1, 99, null));
                 host.Expect(9, 5);
+                // a length below the 10 header bytes is no HSMS frame: the connection is closed
+                host.Write(new byte[] { 0, 0, 0, 5, 0, 0, 0, 0, 0 });
+                Assert.True(host.Closed());
             });
         }
 

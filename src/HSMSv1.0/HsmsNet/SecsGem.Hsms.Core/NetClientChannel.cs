@@ -95,7 +95,7 @@ namespace SecsGem.Hsms.Core
                 (msg.Header.Function != (int) EnumStream1.Function1
                  && msg.Header.Function != (int) EnumStream1.Function17
                  && msg.Header.Function != (int) EnumStream1.Function13)
-                 && msg.Header.Function == (int) EnumStream1.Function15))
+                 || msg.Header.Function == (int) EnumStream1.Function15))
                 {
 
                     replyMessage = SecsReplyMessageFactory.CreateSxF0Message(msg.Header);
@@ -421,6 +421,7 @@ namespace SecsGem.Hsms.Core
                         }
                     }
                 }
+                catch { }
                 finally { ClientSocket = null; }
             }
         }

@@ -4,6 +4,7 @@ namespace SecsGem.Hsms.Core
     using System.Buffers;
     using System.Text;
     using System.Diagnostics;
+    using System.IO;
     using System.IO.Pipelines;
     using System.Threading;
     using System.Threading.Tasks;
@@ -15,6 +16,11 @@ namespace SecsGem.Hsms.Core
     using EnumData = SecsGem.Core.EnumData;
     public  class PipeDecoder
     {
+        /// <summary>
+        /// a message length above this closes the connection, as one below 10 (the header) does
+        /// </summary>
+        private const uint MaxMessageLength = 16 * 1024 * 1024;
+
         private readonly PipeReader _input;
         [DebuggerBrowsable(DebuggerBrowsableState.Never)]
         private readonly PipeWriter _output;
@@ -90,6 +96,11 @@ namespace SecsGem.Hsms.Core
                         uint curLength = System.Buffers.Binary.BinaryPrimitives.ReadUInt32BigEndian(msgLengthBuffer);
                         buffer = buffer.Slice(headerSliceer.End);
                         Singleton<HsmsLogMamager>.Instance.WriteReceivedBuffer("Orig: Length ", msgLengthBuffer);
+                        if (curLength < 10 || curLength > MaxMessageLength)
+                        {
+                            OnDisConnectionEventHandler();
+                            break;
+                        }
                      
                         if (ReadToBuffer(_input, ref buffer, 10))
                         {
@@ -116,7 +127,7 @@ namespace SecsGem.Hsms.Core
                         }
                         if (curLength == 10)
                         {
-                            if (header.SType == EnumData.SType.Data_Type_Message)
+                            if (header.SType == EnumData.SType.Data_Type_Message && ((int)header.Function % 2) == 1)
                             {
                                 SecsMessage secsMess = new SecsMessage(header, null);
                                 MsgOutPutFactory(secsMess);
@@ -247,6 +258,10 @@ namespace SecsGem.Hsms.Core
                 if (buffer.Length >= length)
                 {
                     break;
+                }
+                if (read.IsCompleted)
+                {
+                    throw new EndOfStreamException("Connection closed before the message was complete");
                 }
                 inputStream.AdvanceTo(buffer.Start, buffer.End);
             }
