@@ -128,6 +128,8 @@ namespace SecsGem.Hsms.Tests
         /// </summary>
         private static Host Outage(SecsGemEquipment equipment, int port, Action whileAway)
         {
+            // one host at a time: the host of an earlier outage must be gone
+            WaitFor(() => GlobalData.NetSender.Socket == null);
             using (Host first = new Host(port))
             {
                 first.Select();
