@@ -151,7 +151,14 @@ namespace SecsGem.Hsms.Tests
             Reply(s1f13, Item.L(new Item(ItemType.B, new byte[] { 0 }), Item.L()));
             // the equipment handles messages in order: the link test's reply comes once the S1F14 is handled
             Send(SecsSendMessageFactory.CreateControlMessage(SType.Linktest_Req_TestTheEntity, 2));
-            Assert.Equal(SType.Linktest_Rsp_ResponseToLinktestRequest, Receive().Header.SType);
+            // with the heart check on, the equipment's own link test may come first
+            SType reply;
+            do
+            {
+                reply = Receive().Header.SType;
+            }
+            while (reply == SType.Linktest_Req_TestTheEntity);
+            Assert.Equal(SType.Linktest_Rsp_ResponseToLinktestRequest, reply);
         }
 
         public void Reply(SecsMessage primary, Item item) => Send(SecsReplyMessageFactory.CreateReplyMessage(primary.Header, item));

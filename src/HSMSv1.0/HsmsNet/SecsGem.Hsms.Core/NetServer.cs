@@ -148,13 +148,14 @@ namespace SecsGem.Hsms.Core
 
                 string remoteIp = ((IPEndPoint)socket.RemoteEndPoint).Address.ToString();
                 GlobalData.NetSender.Socket = socket;
+                // the channel reads at once: the connection is told before anything it receives
+                Singleton<HsmsLogMamager>.Instance.Info("host connected: " + remoteIp);
+                OnConnectioned?.Invoke(this, remoteIp);
                 NetClientChannel channel = new NetClientChannel(_moduleName, _deviceId, remoteIp, socket, _options, _encoder);
                 channel.OnChannelStateChanged += ChannelStateChanged;
                 channel.OnDisConnection += ChannelDisConnection;
                 channel.OnMessageTriggerEvent += msg => OnMessageTriggerEvent != null && OnMessageTriggerEvent(msg);
                 _channel = channel;
-                Singleton<HsmsLogMamager>.Instance.Info("host connected: " + remoteIp);
-                OnConnectioned?.Invoke(this, remoteIp);
             }
         }
 
