@@ -1,5 +1,5 @@
-// Stand-in for Aitex.Core.Util.Singleton<T> and Torrozo.Core.Util.Singleton<T> of the equipment control
-// framework: one lazily created instance per type, shared under both names.
+// Stand-in for Aitex.Core.Util.Singleton<T> of the equipment control framework: one lazily created instance
+// per type.
 using System;
 
 namespace Aitex.Core.Util
@@ -9,12 +9,5 @@ namespace Aitex.Core.Util
         private static readonly Lazy<T> _instance = new Lazy<T>(() => new T());
 
         public static T Instance => _instance.Value;
-    }
-}
-
-namespace Torrozo.Core.Util
-{
-    public class Singleton<T> : Aitex.Core.Util.Singleton<T> where T : class, new()
-    {
     }
 }

@@ -1,5 +1,5 @@
 using System;
-using Torrozo.Core.Util;
+using Aitex.Core.Util;
 using SecsGem.Core.Log;
 
 namespace SecsGem.Hsms.Core

@@ -1,4 +1,4 @@
-using Torrozo.Core.Util;
+using Aitex.Core.Util;
 
 using SecsGem.Core;
 using SecsGem.Core.DelegateEvent;

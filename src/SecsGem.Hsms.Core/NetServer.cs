@@ -4,7 +4,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading.Tasks;
-using Torrozo.Core.Util;
+using Aitex.Core.Util;
 using SecsGem.Core;
 using SecsGem.Core.DelegateEvent;
 using SecsGem.Core.Encoder;

@@ -8,7 +8,7 @@ namespace SecsGem.Hsms.Core
     using System.IO.Pipelines;
     using System.Threading;
     using System.Threading.Tasks;
-    using Torrozo.Core.Util;
+    using Aitex.Core.Util;
     using SecsGem.Core;
     using SecsGem.Core.Hsms;
     using SecsGem.Core.Validator;

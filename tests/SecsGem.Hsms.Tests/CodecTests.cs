@@ -3,7 +3,7 @@ using System.IO.Pipelines;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using Torrozo.Core.Util;
+using Aitex.Core.Util;
 using SecsGem.Core;
 using SecsGem.Core.Encoder;
 using SecsGem.Core.EnumData;
