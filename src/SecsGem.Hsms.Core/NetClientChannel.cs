@@ -138,8 +138,7 @@ namespace SecsGem.Hsms.Core
 
                 byte[] readBuffer = new byte[bytes];
                 Array.Copy(m_Buffer, 0, readBuffer, 0, bytes);
-                Memory<byte> memory = readBuffer.AsMemory().Slice(0, bytes);
-                Singleton<HsmsLogMamager>.Instance.WriteReceivedBuffer(memory.ToArray());
+                Singleton<HsmsLogMamager>.Instance.WriteReceivedBuffer(readBuffer);
 
                 // Update the timeout period
                 if (_heartCheck != null)
@@ -147,7 +146,7 @@ namespace SecsGem.Hsms.Core
                     _heartCheck.UpdateActiveTime();
                 }
 
-                m_Pipe.Writer.WriteAsync(memory, m_CancellationTokenSource.Token).ConfigureAwait(false);
+                m_Pipe.Writer.WriteAsync(readBuffer, m_CancellationTokenSource.Token).ConfigureAwait(false);
 
                 // 重新开启一轮读取
                 ClientSocket.BeginReceive(m_Buffer, 0, m_Buffer.Length, SocketFlags.None, new AsyncCallback(FetchDataCallback), ClientSocket);
@@ -227,7 +226,7 @@ namespace SecsGem.Hsms.Core
                     Singleton<HsmsLogMamager>.Instance.WriteSendBuffer(buffer); 
 
                     //进行发送数据
-                    int num = await _clientSocket.SendAsync(arraySegment, SocketFlags.None).ConfigureAwait(false);
+                    await _clientSocket.SendAsync(arraySegment, SocketFlags.None).ConfigureAwait(false);
 
                     Singleton<HsmsLogMamager>.Instance.Info("Hsms TCP/IP1111 send done success");
                     ChangeClientState(ClientChannelState.CONNECTED);

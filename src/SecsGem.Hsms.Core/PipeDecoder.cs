@@ -2,7 +2,6 @@ namespace SecsGem.Hsms.Core
 {
     using System;
     using System.Buffers;
-    using System.Text;
     using System.Diagnostics;
     using System.IO;
     using System.IO.Pipelines;
@@ -127,7 +126,7 @@ namespace SecsGem.Hsms.Core
                         }
                         if (curLength == 10)
                         {
-                            if (header.SType == EnumData.SType.Data_Type_Message && ((int)header.Function % 2) == 1)
+                            if (header.SType == EnumData.SType.Data_Type_Message && (header.Function % 2) == 1)
                             {
                                 SecsMessage secsMess = new SecsMessage(header, null);
                                 MsgOutPutFactory(secsMess);
@@ -181,7 +180,7 @@ namespace SecsGem.Hsms.Core
                                
                                 if (header.SType == EnumData.SType.Data_Type_Message)
                                 {
-                                    if (((int)header.Function % 2) == 0)
+                                    if ((header.Function % 2) == 0)
                                     {
                                         OnReplyMessageInfoEventHandler(secsMessage);
                                     }
@@ -309,7 +308,7 @@ namespace SecsGem.Hsms.Core
         {
             if (this.OnDisConnectionHandler != null)
             {
-                OnDisConnectionHandler(this, Encoding.UTF8.GetString(Encoding.UTF8.GetBytes("Connection brocken explicitly!")));
+                OnDisConnectionHandler(this, "Connection brocken explicitly!");
             }
         }
 

@@ -12,7 +12,7 @@ namespace SecsGem.Hsms.Core.Spooling
     public class SpoolingRing
     {
         const int _buffSize = 1000; // default buff size
-        const string SPOOLING_CAPABILITY = "FA.SpoolingBufferSize";
+        const string SPOOLING_BUFFER_SIZE = "FA.SpoolingBufferSize";
         // 队列缓存
         private List<SecsMessage> _messageBuffer;
         private string _name;
@@ -47,9 +47,9 @@ namespace SecsGem.Hsms.Core.Spooling
         private int _bufferSize = _buffSize;
         public SpoolingRing(bool overWriteSpool, string moduleName)
         {
-            if (SC.ContainsItem(SPOOLING_CAPABILITY))
+            if (SC.ContainsItem(SPOOLING_BUFFER_SIZE))
             {
-                _bufferSize = SC.GetValue<int>(SPOOLING_CAPABILITY);
+                _bufferSize = SC.GetValue<int>(SPOOLING_BUFFER_SIZE);
             }
             _name = moduleName;
             _messageBuffer = new List<SecsMessage>(_bufferSize);
